@@ -1,0 +1,259 @@
+using System;
+using System.Windows;
+using System.Windows.Media.Effects;
+using System.Runtime.InteropServices;
+
+namespace CustomEffect
+{
+    public class COMSafeHandle : Microsoft.Win32.SafeHandles.SafeHandleZeroOrMinusOneIsInvalid
+    {
+        internal COMSafeHandle(IntPtr handle)
+            : base(true)
+        {
+            bool b = false;
+            try
+            {
+                base.SetHandle(handle);
+                b = true;
+            }
+            finally
+            {
+                if (!b) base.Dispose();
+            }
+        }
+        internal COMSafeHandle()
+            : base(true)
+        {
+        }
+
+        protected override bool ReleaseHandle()
+        {
+            Marshal.Release(base.handle);
+            return true;
+        }
+    }
+
+    public class GrayscaleBitmapEffect: BitmapEffect, IDisposable
+    {
+        public GrayscaleBitmapEffect() : base()
+        {
+        }
+
+        public new BitmapEffect Clone()
+        {
+            return base.Clone();
+        }
+
+        public new BitmapEffect CloneCurrentValue()
+        {
+            return base.CloneCurrentValue();
+        }
+
+        public bool Grayscale
+        {
+            get
+            {
+                return (bool)GetValue(GrayscaleProperty);
+            }
+            set
+            {
+                SetValue(GrayscaleProperty, value);
+            }
+        }
+
+        public int ConvertingOption
+        {
+            get
+            {
+                return (int)GetValue(ConvertingOptionProperty);
+            }
+            set
+            {
+                SetValue(ConvertingOptionProperty, value);
+            }
+        }
+
+        public static System.Windows.DependencyProperty GrayscaleProperty;
+        public static System.Windows.DependencyProperty ConvertingOptionProperty;
+        private static bool defaultGrayscale;
+        private static  int defaultConvertingOption;
+
+        protected override void UpdateUnmanagedPropertyState(System.Runtime.InteropServices.SafeHandle unmanagedEffect)
+        {
+            BitmapEffect.SetValue(unmanagedEffect, "ConvertingOption", this.ConvertingOption);
+        }
+
+        protected override System.Windows.Freezable CreateInstanceCore()
+        {
+            return new GrayscaleBitmapEffect();
+        }
+
+        protected override void CloneCore(System.Windows.Freezable sourceFreezable)
+        {
+            GrayscaleBitmapEffect amo = (GrayscaleBitmapEffect)sourceFreezable;
+
+            base.CloneCore(sourceFreezable);
+            this.Grayscale = defaultGrayscale;
+            this.ConvertingOption = defaultConvertingOption;
+        }
+
+        protected override void GetCurrentValueAsFrozenCore(System.Windows.Freezable sourceFreezable)
+        {
+            GrayscaleBitmapEffect amo = (GrayscaleBitmapEffect)sourceFreezable;
+
+            base.GetCurrentValueAsFrozenCore(sourceFreezable);
+            this.Grayscale = defaultGrayscale;
+            this.ConvertingOption = defaultConvertingOption;
+        }
+
+        protected override void CloneCurrentValueCore(System.Windows.Freezable sourceAnimatable)
+        {
+            GrayscaleBitmapEffect amo = (GrayscaleBitmapEffect)sourceAnimatable;
+
+            base.CloneCurrentValueCore(sourceAnimatable);
+            this.Grayscale = this.Grayscale;
+            this.ConvertingOption = this.ConvertingOption;
+        }
+
+        #region IDisposable メンバ
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        public new void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        #endregion
+
+        static GrayscaleBitmapEffect()
+        {
+            defaultConvertingOption = 0;
+            defaultGrayscale = true;
+            GrayscaleProperty =
+                DependencyProperty.Register("Grayscale", typeof(bool), typeof(GrayscaleBitmapEffect));
+            ConvertingOptionProperty =
+                DependencyProperty.Register("ConvertingOption", typeof(int), typeof(GrayscaleBitmapEffect));
+        }
+    }
+
+    public class ColorTransformBitmapEffect : BitmapEffect, IDisposable
+    {
+        public ColorTransformBitmapEffect() : base()
+        {
+        }
+
+        public new BitmapEffect Clone()
+        {
+            return base.Clone();
+        }
+
+        public new BitmapEffect CloneCurrentValue()
+        {
+            return base.CloneCurrentValue();
+        }
+
+        public string InputProfile
+        {
+            get
+            {
+                return (string)GetValue(InputProfileProperty);
+            }
+            set
+            {
+                SetValue(InputProfileProperty, value);
+            }
+        }
+
+        public string OutputProfile
+        {
+            get
+            {
+                return (string)GetValue(OutputProfileProperty);
+            }
+            set
+            {
+                SetValue(OutputProfileProperty, value);
+            }
+        }
+
+        public string ColorTransformMethod
+        {
+            get
+            {
+                return (string)GetValue(ColorTransformProperty);
+            }
+            set
+            {
+                SetValue(ColorTransformProperty, value);
+            }
+        }
+
+        public static System.Windows.DependencyProperty InputProfileProperty = DependencyProperty.Register("InputProfile", typeof(string), typeof(ColorTransformBitmapEffect));
+        public static System.Windows.DependencyProperty OutputProfileProperty = DependencyProperty.Register("OutputProfile", typeof(string), typeof(ColorTransformBitmapEffect));
+        public static System.Windows.DependencyProperty ColorTransformProperty = DependencyProperty.Register("ColorTransformMethod", typeof(string), typeof(ColorTransformBitmapEffect));
+
+        private static string defaultInputProfile = "wsRGB.cdmp";
+        private static string defaultOutputProfile = "Photo.gmmp";
+        private static string defaultColorTransformMethod = "WCS";
+
+        protected override void UpdateUnmanagedPropertyState(System.Runtime.InteropServices.SafeHandle unmanagedEffect)
+        {
+            BitmapEffect.SetValue(unmanagedEffect, "InputProfile", this.InputProfile);
+            BitmapEffect.SetValue(unmanagedEffect, "OutputProfile", this.OutputProfile);
+            BitmapEffect.SetValue(unmanagedEffect, "ColorTransformMethod", this.ColorTransformMethod);
+        }
+
+        protected override System.Windows.Freezable CreateInstanceCore()
+        {
+            return new ColorTransformBitmapEffect();
+        }
+
+        protected override void CloneCore(System.Windows.Freezable sourceFreezable)
+        {
+            ColorTransformBitmapEffect amo = (ColorTransformBitmapEffect)sourceFreezable;
+
+            base.CloneCore(sourceFreezable);
+            this.InputProfile = defaultInputProfile;
+            this.OutputProfile = defaultOutputProfile;
+            this.ColorTransformMethod = defaultColorTransformMethod;
+        }
+
+        protected override void GetCurrentValueAsFrozenCore(System.Windows.Freezable sourceFreezable)
+        {
+            ColorTransformBitmapEffect amo = (ColorTransformBitmapEffect)sourceFreezable;
+
+            base.GetCurrentValueAsFrozenCore(sourceFreezable);
+            this.InputProfile = defaultInputProfile;
+            this.OutputProfile = defaultOutputProfile;
+            this.ColorTransformMethod = defaultColorTransformMethod;
+        }
+
+        protected override void CloneCurrentValueCore(System.Windows.Freezable sourceAnimatable)
+        {
+            ColorTransformBitmapEffect amo = (ColorTransformBitmapEffect)sourceAnimatable;
+
+            base.CloneCurrentValueCore(sourceAnimatable);
+            this.InputProfile = this.InputProfile;
+            this.OutputProfile = this.OutputProfile;
+            this.ColorTransformMethod = this.ColorTransformMethod;
+        }
+
+        #region IDisposable メンバ
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        public new void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        #endregion
+    }
+}
