@@ -31,6 +31,17 @@ namespace CustomEffect
             Marshal.Release(base.handle);
             return true;
         }
+
+        [DllImport("ole32.dll")]
+        private static extern int CoCreateInstance(ref Guid rclsid, IntPtr pUnkOuter, int dwClsContext, ref Guid riid, out IntPtr ppv);
+
+        internal static COMSafeHandle CreateAggregatedEffect(Guid clsid, System.Runtime.InteropServices.SafeHandle outer)
+        {
+            Guid iidUnknown = new Guid("00000000-0000-0000-C000-000000000046");
+            IntPtr inner;
+            Marshal.ThrowExceptionForHR(CoCreateInstance(ref clsid, outer.DangerousGetHandle(), 1 /* CLSCTX_INPROC_SERVER */, ref iidUnknown, out inner));
+            return new COMSafeHandle(inner);
+        }
     }
 
     public class GrayscaleBitmapEffect: BitmapEffect, IDisposable
@@ -77,10 +88,18 @@ namespace CustomEffect
         public static System.Windows.DependencyProperty ConvertingOptionProperty;
         private static bool defaultGrayscale;
         private static  int defaultConvertingOption;
+        private static readonly Guid CLSID_GrayscaleBitmapEffect = new Guid("5a69b9a9-a033-4454-baca-2da24c9d9b65");
 
         protected override void UpdateUnmanagedPropertyState(System.Runtime.InteropServices.SafeHandle unmanagedEffect)
         {
             BitmapEffect.SetValue(unmanagedEffect, "ConvertingOption", this.ConvertingOption);
+        }
+
+        protected override System.Runtime.InteropServices.SafeHandle CreateUnmanagedEffect()
+        {
+            System.Runtime.InteropServices.SafeHandle outer = BitmapEffect.CreateBitmapEffectOuter();
+            BitmapEffect.InitializeBitmapEffect(outer, COMSafeHandle.CreateAggregatedEffect(CLSID_GrayscaleBitmapEffect, outer));
+            return outer;
         }
 
         protected override System.Windows.Freezable CreateInstanceCore()
@@ -199,12 +218,20 @@ namespace CustomEffect
         private static string defaultInputProfile = "wsRGB.cdmp";
         private static string defaultOutputProfile = "Photo.gmmp";
         private static string defaultColorTransformMethod = "WCS";
+        private static readonly Guid CLSID_ColorTransformBitmapEffect = new Guid("3c0dd88c-e97a-4621-a6ba-56677b71cc77");
 
         protected override void UpdateUnmanagedPropertyState(System.Runtime.InteropServices.SafeHandle unmanagedEffect)
         {
             BitmapEffect.SetValue(unmanagedEffect, "InputProfile", this.InputProfile);
             BitmapEffect.SetValue(unmanagedEffect, "OutputProfile", this.OutputProfile);
             BitmapEffect.SetValue(unmanagedEffect, "ColorTransformMethod", this.ColorTransformMethod);
+        }
+
+        protected override System.Runtime.InteropServices.SafeHandle CreateUnmanagedEffect()
+        {
+            System.Runtime.InteropServices.SafeHandle outer = BitmapEffect.CreateBitmapEffectOuter();
+            BitmapEffect.InitializeBitmapEffect(outer, COMSafeHandle.CreateAggregatedEffect(CLSID_ColorTransformBitmapEffect, outer));
+            return outer;
         }
 
         protected override System.Windows.Freezable CreateInstanceCore()

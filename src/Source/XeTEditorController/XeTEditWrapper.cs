@@ -52,6 +52,15 @@ namespace XeTEditorController
             GC.SuppressFinalize(this);
         }
 
+        private unsafe void ReleaseNative()
+        {
+            if (m_EAPFilter != null)
+            {
+                Marshal.FreeHGlobal((IntPtr)m_EAPFilter);
+                m_EAPFilter = null;
+            }
+        }
+
         public event EventHandler FixedPageCreated;
         public event EventHandler PrintTicketRequired;
         public event EventHandler FixedPageRequired;
@@ -96,6 +105,11 @@ namespace XeTEditorController
         {
             Dispose(true);
             GC.SuppressFinalize(this);
+        }
+
+        private void ReleaseResources()
+        {
+            WriteStream.Close();
         }
 
         public string Target
