@@ -61,6 +61,54 @@ namespace XeTEditorController
             }
         }
 
+        public unsafe IntPtr CreateEAPFilter()
+        {
+            m_PageCountCallback = new ProgressFPCallback(OnProgressFP);
+            m_GetPTCallback = new GetPTCallback(OnGetPT);
+            m_IsFPNecessaryCallback = new IsFPNecessaryCallback(OnIsFPNecessary);
+            m_EAPFilter = (XeTEAPFilter*)Marshal.AllocHGlobal(sizeof(XeTEAPFilter));
+            m_EAPFilter->ProgressFP = Marshal.GetFunctionPointerForDelegate(m_PageCountCallback);
+            m_EAPFilter->GetPT = Marshal.GetFunctionPointerForDelegate(m_GetPTCallback);
+            m_EAPFilter->IsFPNecessary = Marshal.GetFunctionPointerForDelegate(m_IsFPNecessaryCallback);
+            return (IntPtr)m_EAPFilter;
+        }
+
+        private void OnProgressFP(int pageCount, string uri)
+        {
+            if (FixedPageCreated != null)
+            {
+                FixedPageCreated(this, new FixedPageCreatedEventArgs(pageCount, uri));
+            }
+        }
+
+        private IntPtr OnGetPT(string uri, out int size)
+        {
+            IntPtr printTicket = IntPtr.Zero;
+            size = 0;
+            if (PrintTicketRequired != null)
+            {
+                using (PrintTicketRequiredEventArgs e = new PrintTicketRequiredEventArgs(uri, new MemoryStream()))
+                {
+                    PrintTicketRequired(this, e);
+                    byte[] bytes = e.WriteStream.ToArray();
+                    size = bytes.Length;
+                    printTicket = Marshal.AllocHGlobal(size);
+                    Marshal.Copy(bytes, 0, printTicket, size);
+                }
+            }
+            return printTicket;
+        }
+
+        private bool OnIsFPNecessary(string uri)
+        {
+            FixedPageRequiredEventArgs e = new FixedPageRequiredEventArgs(uri, true);
+            if (FixedPageRequired != null)
+            {
+                FixedPageRequired(this, e);
+            }
+            return e.IsNecessary;
+        }
+
         public event EventHandler FixedPageCreated;
         public event EventHandler PrintTicketRequired;
         public event EventHandler FixedPageRequired;
