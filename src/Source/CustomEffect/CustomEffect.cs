@@ -112,8 +112,8 @@ namespace CustomEffect
             GrayscaleBitmapEffect amo = (GrayscaleBitmapEffect)sourceFreezable;
 
             base.CloneCore(sourceFreezable);
-            this.Grayscale = defaultGrayscale;
-            this.ConvertingOption = defaultConvertingOption;
+            this.Grayscale = amo.Grayscale;
+            this.ConvertingOption = amo.ConvertingOption;
         }
 
         protected override void GetCurrentValueAsFrozenCore(System.Windows.Freezable sourceFreezable)
@@ -121,8 +121,8 @@ namespace CustomEffect
             GrayscaleBitmapEffect amo = (GrayscaleBitmapEffect)sourceFreezable;
 
             base.GetCurrentValueAsFrozenCore(sourceFreezable);
-            this.Grayscale = defaultGrayscale;
-            this.ConvertingOption = defaultConvertingOption;
+            this.Grayscale = amo.Grayscale;
+            this.ConvertingOption = amo.ConvertingOption;
         }
 
         protected override void CloneCurrentValueCore(System.Windows.Freezable sourceAnimatable)
@@ -244,9 +244,9 @@ namespace CustomEffect
             ColorTransformBitmapEffect amo = (ColorTransformBitmapEffect)sourceFreezable;
 
             base.CloneCore(sourceFreezable);
-            this.InputProfile = defaultInputProfile;
-            this.OutputProfile = defaultOutputProfile;
-            this.ColorTransformMethod = defaultColorTransformMethod;
+            this.InputProfile = amo.InputProfile;
+            this.OutputProfile = amo.OutputProfile;
+            this.ColorTransformMethod = amo.ColorTransformMethod;
         }
 
         protected override void GetCurrentValueAsFrozenCore(System.Windows.Freezable sourceFreezable)
@@ -254,9 +254,9 @@ namespace CustomEffect
             ColorTransformBitmapEffect amo = (ColorTransformBitmapEffect)sourceFreezable;
 
             base.GetCurrentValueAsFrozenCore(sourceFreezable);
-            this.InputProfile = defaultInputProfile;
-            this.OutputProfile = defaultOutputProfile;
-            this.ColorTransformMethod = defaultColorTransformMethod;
+            this.InputProfile = amo.InputProfile;
+            this.OutputProfile = amo.OutputProfile;
+            this.ColorTransformMethod = amo.ColorTransformMethod;
         }
 
         protected override void CloneCurrentValueCore(System.Windows.Freezable sourceAnimatable)
