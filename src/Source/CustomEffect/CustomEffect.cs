@@ -10,15 +10,15 @@ namespace CustomEffect
         internal COMSafeHandle(IntPtr handle)
             : base(true)
         {
-            bool b = false;
+            bool success = false;
             try
             {
                 base.SetHandle(handle);
-                b = true;
+                success = true;
             }
             finally
             {
-                if (!b) base.Dispose();
+                if (!success) base.Dispose();
             }
         }
         internal COMSafeHandle()
@@ -109,25 +109,25 @@ namespace CustomEffect
 
         protected override void CloneCore(System.Windows.Freezable sourceFreezable)
         {
-            GrayscaleBitmapEffect amo = (GrayscaleBitmapEffect)sourceFreezable;
+            GrayscaleBitmapEffect source = (GrayscaleBitmapEffect)sourceFreezable;
 
             base.CloneCore(sourceFreezable);
-            this.Grayscale = amo.Grayscale;
-            this.ConvertingOption = amo.ConvertingOption;
+            this.Grayscale = source.Grayscale;
+            this.ConvertingOption = source.ConvertingOption;
         }
 
         protected override void GetCurrentValueAsFrozenCore(System.Windows.Freezable sourceFreezable)
         {
-            GrayscaleBitmapEffect amo = (GrayscaleBitmapEffect)sourceFreezable;
+            GrayscaleBitmapEffect source = (GrayscaleBitmapEffect)sourceFreezable;
 
             base.GetCurrentValueAsFrozenCore(sourceFreezable);
-            this.Grayscale = amo.Grayscale;
-            this.ConvertingOption = amo.ConvertingOption;
+            this.Grayscale = source.Grayscale;
+            this.ConvertingOption = source.ConvertingOption;
         }
 
         protected override void CloneCurrentValueCore(System.Windows.Freezable sourceAnimatable)
         {
-            GrayscaleBitmapEffect amo = (GrayscaleBitmapEffect)sourceAnimatable;
+            GrayscaleBitmapEffect source = (GrayscaleBitmapEffect)sourceAnimatable;
 
             base.CloneCurrentValueCore(sourceAnimatable);
             this.Grayscale = this.Grayscale;
@@ -241,27 +241,27 @@ namespace CustomEffect
 
         protected override void CloneCore(System.Windows.Freezable sourceFreezable)
         {
-            ColorTransformBitmapEffect amo = (ColorTransformBitmapEffect)sourceFreezable;
+            ColorTransformBitmapEffect source = (ColorTransformBitmapEffect)sourceFreezable;
 
             base.CloneCore(sourceFreezable);
-            this.InputProfile = amo.InputProfile;
-            this.OutputProfile = amo.OutputProfile;
-            this.ColorTransformMethod = amo.ColorTransformMethod;
+            this.InputProfile = source.InputProfile;
+            this.OutputProfile = source.OutputProfile;
+            this.ColorTransformMethod = source.ColorTransformMethod;
         }
 
         protected override void GetCurrentValueAsFrozenCore(System.Windows.Freezable sourceFreezable)
         {
-            ColorTransformBitmapEffect amo = (ColorTransformBitmapEffect)sourceFreezable;
+            ColorTransformBitmapEffect source = (ColorTransformBitmapEffect)sourceFreezable;
 
             base.GetCurrentValueAsFrozenCore(sourceFreezable);
-            this.InputProfile = amo.InputProfile;
-            this.OutputProfile = amo.OutputProfile;
-            this.ColorTransformMethod = amo.ColorTransformMethod;
+            this.InputProfile = source.InputProfile;
+            this.OutputProfile = source.OutputProfile;
+            this.ColorTransformMethod = source.ColorTransformMethod;
         }
 
         protected override void CloneCurrentValueCore(System.Windows.Freezable sourceAnimatable)
         {
-            ColorTransformBitmapEffect amo = (ColorTransformBitmapEffect)sourceAnimatable;
+            ColorTransformBitmapEffect source = (ColorTransformBitmapEffect)sourceAnimatable;
 
             base.CloneCurrentValueCore(sourceAnimatable);
             this.InputProfile = this.InputProfile;
