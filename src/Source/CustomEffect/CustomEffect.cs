@@ -140,7 +140,7 @@ namespace CustomEffect
         {
         }
 
-        public new void Dispose()
+        public void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
@@ -275,7 +275,7 @@ namespace CustomEffect
         {
         }
 
-        public new void Dispose()
+        public void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
