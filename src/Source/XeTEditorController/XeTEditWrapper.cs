@@ -41,7 +41,7 @@ namespace XeTEditorController
             }
         }
 
-        protected virtual void Dispose(bool h)
+        protected virtual void Dispose(bool disposing)
         {
             ReleaseNative();
         }
@@ -137,9 +137,9 @@ namespace XeTEditorController
             ReleaseResources();
         }
 
-        protected virtual void Dispose(bool h)
+        protected virtual void Dispose(bool disposing)
         {
-            if (h)
+            if (disposing)
             {
                 DisposeManaged();
             }
